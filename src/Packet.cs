@@ -316,8 +316,8 @@ namespace SPCITrans
             }
             catch (Exception exception)
             {
-                SpciTrans.Instance().Log(LogLevel.ERROR, exception.Message);
-                SpciTrans.Instance().Log(LogLevel.ERROR, exception.StackTrace);
+                SpciTrans.Instance().Log(LogLevel.Error, exception.Message);
+                SpciTrans.Instance().Log(LogLevel.Error, exception.StackTrace);
                 return false;
             }
         }
@@ -497,12 +497,13 @@ namespace SPCITrans
         /// <returns>Returns true if value represents a valid packet</returns>
         internal static bool IsValidScannerResponsePacketType(byte value)
         {
-            // This is narrower than IsValidPacketType: the scanner only originates handshake, data
-            // and video packets.
+            // This is narrower than IsValidPacketType: the scanner only originates handshake, data,
+            // parameter buffer and video packets.
             switch(value)
             {
                 case (byte)PacketTypes.Handshake :
                 case (byte)PacketTypes.Data :
+                case (byte)PacketTypes.ParamBuffer :
                 case (byte)PacketTypes.Video :
                     return true;
             }

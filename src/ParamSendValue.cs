@@ -183,11 +183,9 @@ namespace SPCITrans
                         // BitConverter reads in the machine's byte order, which on little-endian
                         // hosts matches the low-byte-first length written by GenerateContentField.
                         psv.arrayLength = BitConverter.ToUInt16(buffer, startIndex + 2);
-                        // The offset bytes are swapped before conversion, so on a little-endian
-                        // host byte 4 is taken as the high byte; GenerateContentField writes byte
-                        // 4 as the low byte, so the two agree only when the offset is zero.
-                        byte[] offset = { buffer[startIndex + 5], buffer[startIndex + 4] };
-                        psv.arrayOffset = BitConverter.ToUInt16(offset, 0);
+                        // The offset is read as the length is, low byte first, as
+                        // GenerateContentField writes it.
+                        psv.arrayOffset = BitConverter.ToUInt16(buffer, startIndex + 4);
                         // An array of 10 elements with its six-byte header occupies 16 bytes.
                         dataLength = 6 + psv.arrayLength;
                     }

@@ -70,7 +70,7 @@ namespace SPCITrans
 
         /// <summary>
         /// Ring buffer filled by the reader thread; head is the first unread index and tail is
-        /// compared against it to measure content.
+        /// the next index to write.
         /// </summary>
         private byte[] readBuffer;
 
@@ -194,9 +194,7 @@ namespace SPCITrans
             bool isEmpty;
             lock (this.responseQueueSyncObj)
             {
-                // This yields true when the queue has packets, the opposite of what the method
-                // name says, so callers depend on that meaning.
-                isEmpty = (this.ResponseQueue.Count > 0) ? true : false;
+                isEmpty = (this.ResponseQueue.Count > 0) ? false : true;
             }
             return isEmpty;
         }
@@ -208,16 +206,16 @@ namespace SPCITrans
             }
         }
         /// <summary>
-        /// Equal head and tail mean empty; otherwise the count includes both ends, and when tail
-        /// has wrapped the ring size comes from MAX_RB_INDEX.
+        /// Equal head and tail mean empty; tail is the next index to write, so the count excludes
+        /// it, and when tail has wrapped the ring size comes from MAX_RB_INDEX.
         /// </summary>
         internal int GetReadBufferContentLength()
         {
             int len;
             if (rbTail > rbHead)
-                len = rbTail - rbHead + 1;
+                len = rbTail - rbHead;
             else if (rbTail < rbHead)
-                len = SpciTrans.MAX_RB_INDEX - rbHead + 1 + (rbTail + 1);
+                len = SpciTrans.MAX_RB_INDEX - rbHead + rbTail;
             else
                 len = 0;
 

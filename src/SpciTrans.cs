@@ -426,11 +426,10 @@ namespace SPCITrans
 
                             if (resPacket.IsNak())
                             {
-                                // A retryable NAK ends the loop here instead of retrying, so the
-                                // method returns false.
+                                // A retryable NAK leads to another attempt.
                                 if (Packet.ShouldPacketBeResent((NakReasonCodes)resPacket.DataContent[0]))
                                 {
-                                    break;
+                                    continue;
                                 }
                                 else
                                 {
@@ -1756,6 +1755,7 @@ namespace SPCITrans
         /// Reads logging settings from HKLM. If the "level" string value is missing or not an
         /// integer, logging stays off. A level of 1 or more enables it. An empty or missing
         /// "filepath" falls back to the common application data log, creating its folder.
+        /// Off Windows there is no registry, so logging stays off.
         /// </summary>
         private bool SetLogingParams(out int level, out StreamWriter writer, out bool enableLoging)
         {
@@ -1763,6 +1763,8 @@ namespace SPCITrans
             String filePath = "";
             writer = null;
             enableLoging = false;
+            if (!OperatingSystem.IsWindows())
+                return false;
             object obj = Registry.GetValue(LOGING_REGISTRY_KEY, LOGING_REGISTRY_VALUE, null);
 
             if (obj == null)
