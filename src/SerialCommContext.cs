@@ -121,6 +121,17 @@ namespace SPCITrans
             get { return syncObject; }
         }
 
+        /// <summary>
+        /// Guards writes to the port apart from SyncObject, so the reader thread can send a NAK
+        /// while a caller holds SyncObject waiting for its reply.
+        /// </summary>
+        private object sendSyncObject;
+
+        internal object SendSyncObject
+        {
+            get { return sendSyncObject; }
+        }
+
         private SerialPinChangedEventHandler pinChangedEventHandler;
 
         internal SerialPinChangedEventHandler PinChangedEventHandler
@@ -147,6 +158,7 @@ namespace SPCITrans
             this.rbHead = 0;
             this.rbTail = 0;
             this.syncObject = new object();
+            this.sendSyncObject = new object();
             this.portName = serialPort.PortName;
             this.responseQueue = new List<Packet>();
             this.responseQueueEvent = new AutoResetEvent(false);

@@ -211,9 +211,10 @@ namespace SPCITrans
                     if (context.SerialPort.IsOpen)
                         context.SerialPort.Close();
                     context.SerialPort.Dispose();
-                    // Removal uses the port name key while holding only the context lock, not
-                    // syncObj.
-                    commContexts.Remove( context.PortName );
+                    lock (syncObj)
+                    {
+                        commContexts.Remove( context.PortName );
+                    }
                 }
                 catch (Exception e) 
                 {
@@ -816,8 +817,10 @@ namespace SPCITrans
                         {
                             // If the echo cannot be parsed, success is still reported, with the
                             // same id and type and a null value.
-                            if (paramBuffer != null && ParamSendValue.CreateParamSendValue(paramBuffer, 0, paramBuffer.Length, out paramSendValue))
+                            ParamSendValue echo;
+                            if (paramBuffer != null && ParamSendValue.CreateParamSendValue(paramBuffer, 0, paramBuffer.Length, out echo))
                             {
+                                paramSendValue = echo;
                                 return true;
                             }
                             else
@@ -1165,7 +1168,13 @@ namespace SPCITrans
                             }
                             else if ( context.BufferTail == MAX_RB_INDEX )
                             {
-                                toRead = context.BufferHead;
+                                // At the array end the unread bytes move to the front, so reading
+                                // goes on after them and no frame straddles the end.
+                                int unread = context.GetReadBufferContentLength();
+                                Array.Copy( context.ReadBuffer, context.BufferHead, context.ReadBuffer, ZERO_INDEX, unread );
+                                context.BufferHead = ZERO_INDEX;
+                                context.BufferTail = unread;
+                                toRead = MAX_RB_INDEX - unread;
                             }
                             else
                             {
@@ -1344,13 +1353,13 @@ namespace SPCITrans
         }
 
         /// <summary>
-        /// All outbound traffic goes through here under the context lock. Waiting 25 ms first
+        /// All outbound traffic goes through here under the context's send lock. Waiting 25 ms first
         /// spaces consecutive packets apart. RTS is raised, and the scanner must answer with CTS
         /// within MAX_CTS_WAIT (250 ms) before any byte is written.
         /// </summary>
         private static bool SendBytes( SerialCommContext context, byte[] data )
         {
-            lock ( context.SyncObject )
+            lock ( context.SendSyncObject )
             {
                 try
                 {
@@ -1438,7 +1447,7 @@ namespace SPCITrans
                     }
 
                     // in some case, the first few packets may be blank, just quit when this has reached some thresdold
-                    if ( resPacket.PacketNumber > MAX_EMPTY_MULTI_PACKETS && paramBigBlock.Count == 0 )
+                    if ( resPacket != null && resPacket.PacketNumber > MAX_EMPTY_MULTI_PACKETS && paramBigBlock.Count == 0 )
                     {
                         SendNak( context, NakReasonCodes.Cancel );
                         return false;

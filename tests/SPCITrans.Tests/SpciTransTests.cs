@@ -86,6 +86,10 @@ namespace SPCITrans.Tests
                 Assert.True(spci.GetFirmwareVersion(connection.Context, out revision));
                 Assert.Equal(Scanner.FirmwareRevision, revision);
 
+                connection.Scanner.CorruptNextReply();
+                Assert.True(spci.GetFirmwareVersion(connection.Context, out revision));
+                Assert.Equal(Scanner.FirmwareRevision, revision);
+
                 connection.Scanner.NakNextRequest(5); // Denied
                 Assert.False(spci.GetFirmwareVersion(connection.Context, out revision));
             }
