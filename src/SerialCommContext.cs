@@ -140,12 +140,12 @@ namespace SPCITrans
             set { pinChangedEventHandler = value; }
         }
 
-        private SerialDataReceivedEventHandler dataReceivedEventHander;
+        private SerialDataReceivedEventHandler dataReceivedEventHandler;
 
-        internal SerialDataReceivedEventHandler DataReceivedEventHander
+        internal SerialDataReceivedEventHandler DataReceivedEventHandler
         {
-            get { return dataReceivedEventHander; }
-            set { dataReceivedEventHander = value; }
+            get { return dataReceivedEventHandler; }
+            set { dataReceivedEventHandler = value; }
         }
 
         internal SerialCommContext(SerialPort serialPort)

@@ -134,8 +134,8 @@ namespace SPCITrans
                         // delegates.
                         context.PinChangedEventHandler = new SerialPinChangedEventHandler(serialPort_PinChanged);
                         port.PinChanged += context.PinChangedEventHandler;
-                        context.DataReceivedEventHander = new SerialDataReceivedEventHandler(serialPort_DataReceived);
-                        port.DataReceived += context.DataReceivedEventHander;
+                        context.DataReceivedEventHandler = new SerialDataReceivedEventHandler(serialPort_DataReceived);
+                        port.DataReceived += context.DataReceivedEventHandler;
                         // The ring buffer is reset before the reader thread starts, so no stale
                         // bytes from a previous session are parsed.
                         context.BufferHead = 0;
@@ -206,8 +206,8 @@ namespace SPCITrans
 
                     if (context.PinChangedEventHandler != null)
                         context.SerialPort.PinChanged -= context.PinChangedEventHandler;
-                    if (context.DataReceivedEventHander != null)
-                        context.SerialPort.DataReceived -= context.DataReceivedEventHander;
+                    if (context.DataReceivedEventHandler != null)
+                        context.SerialPort.DataReceived -= context.DataReceivedEventHandler;
                     if (context.SerialPort.IsOpen)
                         context.SerialPort.Close();
                     context.SerialPort.Dispose();
@@ -894,20 +894,20 @@ namespace SPCITrans
 
             lock ( context.SyncObject )
             {
-                List<byte[]> parmaDataContentList;
+                List<byte[]> paramDataContentList;
                 List<List<byte[]>> multiPacketParamDataContentList;
                 // Settings are split into packets that fit in one frame, and into groups that need
                 // several packets. The single-packet ones are sent first, then each group in
                 // order. Results from all echoes merge into one dictionary.
-                if ( ParamSendValue.GenerateMultiPacketContentFields( context, paramSendValueList, out parmaDataContentList,
+                if ( ParamSendValue.GenerateMultiPacketContentFields( context, paramSendValueList, out paramDataContentList,
                     out multiPacketParamDataContentList ) )
                 {
-                    if ( parmaDataContentList != null && parmaDataContentList.Count > 0 )
+                    if ( paramDataContentList != null && paramDataContentList.Count > 0 )
                     {
-                        for ( int i = 0; i < parmaDataContentList.Count; i++ )
+                        for ( int i = 0; i < paramDataContentList.Count; i++ )
                         {
                             byte[] paramResult;
-                            if ( SetParameters( context, parmaDataContentList[i], isPermanent, out paramResult ) )
+                            if ( SetParameters( context, paramDataContentList[i], isPermanent, out paramResult ) )
                             {
                                 // The first failed send or unparsable echo stops everything.
                                 // Settings already sent stay applied on the scanner.
