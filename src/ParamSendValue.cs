@@ -454,11 +454,11 @@ namespace SPCITrans
                 if (dataLength < MIN_SIZE)
                     return false;
                 int bufferCount = buffers.Count;
-                int startIndx = 0;
+                int dstOffset = 0;
                 for (int i = 0; i < bufferCount; i++)
                 {
-                    Array.Copy(buffers[i], 0, dataContent, startIndx, buffers[i].Length);
-                    startIndx = startIndx + buffers[i].Length;
+                    Array.Copy(buffers[i], 0, dataContent, dstOffset, buffers[i].Length);
+                    dstOffset = dstOffset + buffers[i].Length;
                 }
                 return true;
             }

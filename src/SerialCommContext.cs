@@ -237,7 +237,7 @@ namespace SPCITrans
         /// When head meets tail all data is consumed, so both reset to zero and the next read
         /// starts at the front of the buffer.
         /// </summary>
-        internal void AdvanceBufferHeader(int count)
+        internal void AdvanceBufferHead(int count)
         {
             rbHead += count;
             if (rbHead == rbTail)

@@ -1238,20 +1238,20 @@ namespace SPCITrans
                 // platform this library targets. The length bytes and CRC bytes are read directly
                 // from the buffer, so a packet must not straddle the end of ReadBuffer.
                 UInt16 pLen = BitConverter.ToUInt16( buffer, start );
-                HeaderTypes pHdrByte;
+                HeaderTypes pHdrType;
                 // A length below MIN_PACKET_LENGTH or an unknown header byte means BufferHead is
                 // not at a frame start. The else branch then slides forward one byte to
                 // resynchronise.
-                if ( pLen >= MIN_PACKET_LENGTH && Packet.IsValidPacketHeader( buffer[start + 2], out pHdrByte ) )
+                if ( pLen >= MIN_PACKET_LENGTH && Packet.IsValidPacketHeader( buffer[start + 2], out pHdrType ) )
                 {
                     // A valid header with a packet type the scanner never sends is treated as a
                     // false frame start rather than a packet.
-                    if ( pHdrByte == HeaderTypes.Single && !Packet.IsValidScannerResponsePacketType( buffer[start + 3] ) )
+                    if ( pHdrType == HeaderTypes.Single && !Packet.IsValidScannerResponsePacketType( buffer[start + 3] ) )
                     {
                         // given that the header is the correct type, neverthless the packet type is not correct, then this cannot be a valid
                         // reponse packet from the SPCI Scanner
                         // re-align the buffer with the header start
-                        context.AdvanceBufferHeader( 1 );
+                        context.AdvanceBufferHead( 1 );
                         // Once the buffer is drained, both indices are rewound to 0 so the reader
                         // can fill from the start of the array again.
                         if ( context.BufferHead == context.BufferTail )
@@ -1283,7 +1283,7 @@ namespace SPCITrans
                             // The packet is queued before the buffer is advanced, so a waiting
                             // caller is signalled only for fully parsed frames.
                             context.AddResponsePacket( pkt );
-                            context.AdvanceBufferHeader( pLen + CRC_LENGTH );
+                            context.AdvanceBufferHead( pLen + CRC_LENGTH );
                         }
                         else
                         {
@@ -1305,7 +1305,7 @@ namespace SPCITrans
                 else
                 {
                     // garbage, discard 1 byte and continue
-                    context.AdvanceBufferHeader( 1 );
+                    context.AdvanceBufferHead( 1 );
                     if ( context.BufferHead == context.BufferTail )
                     {
                         context.BufferHead = context.BufferTail = 0;
