@@ -308,7 +308,7 @@ namespace SPCITrans
                     byte[] pktBytes = new byte[count];
                     Array.Copy(buffer, startIndex, pktBytes, 0, count);
 
-                    packet = new Packet(hdrType, PacketTypes.Unknown, (byte)0, buffer[startIndex + 5], 0, null, pktBytes);
+                    packet = new Packet(hdrType, PacketTypes.Unknown, 0, buffer[startIndex + 5], 0, null, pktBytes);
                     return true;
                 }
                 else

@@ -397,7 +397,7 @@ namespace SPCITrans
                 // The type goes into the top three bits and the page into the low five, the
                 // inverse of the decoding in CreateParamSendValue.
                 this.bytes[0] = (byte)(((byte)this.type << 5) + (byte)pageNumber);
-                this.bytes[1] = (byte)settingNumber;
+                this.bytes[1] = settingNumber;
                 content = this.bytes;
                 return true;
             }

@@ -206,7 +206,7 @@ namespace SPCITrans
             bool isEmpty;
             lock (this.responseQueueSyncObj)
             {
-                isEmpty = (this.ResponseQueue.Count > 0) ? false : true;
+                isEmpty = this.ResponseQueue.Count == 0;
             }
             return isEmpty;
         }

@@ -274,8 +274,7 @@ namespace SPCITrans
                         // Stale queued packets are dropped so the awaited reply belongs to this
                         // request.
                         context.ClearResponseQueue();
-                        byte[] reqPacketBytes = reqPacket.PacketBytes;
-                        if (SendBytes(context, reqPacketBytes))
+                        if (SendBytes(context, reqPacket.PacketBytes))
                         {
                             Instance().Log( LogLevel.Verbose, String.Format( "___________ Command Packet Sent _________  \r\n{0}", reqPacket.ToString() ) );
                         }
@@ -396,8 +395,7 @@ namespace SPCITrans
                             StatusType.SubsequentTransTempChange, context.GetPacketNumber(), null, out firmwarePacket);
                     }
                     context.ClearResponseQueue();
-                    byte[] firmwarePacketBytes = firmwarePacket.PacketBytes;
-                    if (SendBytes(context, firmwarePacketBytes))
+                    if (SendBytes(context, firmwarePacket.PacketBytes))
                     {
                         Instance().Log( LogLevel.Verbose, String.Format( "___________ Command Packet Sent _________  \r\n{0}", firmwarePacket.ToString() ) );
                     }
@@ -1008,8 +1006,7 @@ namespace SPCITrans
                         Packet.CreatePacket( HeaderTypes.Single, PacketTypes.Command, (byte)opcode,
                             StatusType.SubsequentTransTempChange, context.GetPacketNumber(), dataContent, out cmdPacket );
                     }
-                    byte[] cmdPacketBytes = cmdPacket.PacketBytes;
-                    if ( SendBytes( context, cmdPacketBytes ) )
+                    if ( SendBytes( context, cmdPacket.PacketBytes ) )
                     {
                         Instance().Log( LogLevel.Verbose, String.Format( "___________ Command Packet Sent _________  \r\n{0}", cmdPacket.ToString() ) );
                     }
@@ -1192,10 +1189,9 @@ namespace SPCITrans
                             {
                                 numBytesToRead = toRead;
                             }
-                            int numActuallyRead = 0;
                             // SerialPort.Read may return fewer bytes than requested. The remainder
                             // stays in numBytes and is read on the next pass without waiting.
-                            numActuallyRead = port.Read(context.ReadBuffer, context.BufferTail, numBytesToRead);
+                            int numActuallyRead = port.Read(context.ReadBuffer, context.BufferTail, numBytesToRead);
                             context.BufferTail += numActuallyRead;
                             numBytes -= numActuallyRead;
                         }
@@ -1322,8 +1318,7 @@ namespace SPCITrans
             Packet ackPacket;
             Packet.CreatePacket( HeaderTypes.Single, PacketTypes.NonActionResponse, (byte)NonActionResponseOpcodes.Ack, 
                 StatusType.Default, context.GetPacketNumber(), null, out ackPacket );
-            byte[] buffer = ackPacket.PacketBytes;
-            if ( SendBytes( context, buffer ) )
+            if ( SendBytes( context, ackPacket.PacketBytes ) )
             {
                 instance.Log( LogLevel.Verbose, String.Format( "___________ ACK Packet Sent _________  \r\n{0}", ackPacket.ToString() ) );
                 return true;
@@ -1333,17 +1328,10 @@ namespace SPCITrans
 
         private static bool SendNak( SerialCommContext context, NakReasonCodes reason )
         {
-            HeaderTypes pktHdr = HeaderTypes.Single;
-            PacketTypes pktType = PacketTypes.NonActionResponse;
-            NonActionResponseOpcodes opCode = NonActionResponseOpcodes.Nak;
-            StatusType status = StatusType.Default;
-            UInt16 sn = context.GetPacketNumber();
-            byte[] content = new byte[] { (byte)reason };
             Packet nakPacket;
-
-            Packet.CreatePacket( pktHdr, pktType, (byte)opCode, status, sn, content, out nakPacket );
-            byte[] nakPacketBytes = nakPacket.PacketBytes;
-            if ( SendBytes( context, nakPacketBytes ) )
+            Packet.CreatePacket( HeaderTypes.Single, PacketTypes.NonActionResponse, (byte)NonActionResponseOpcodes.Nak,
+                StatusType.Default, context.GetPacketNumber(), new byte[] { (byte)reason }, out nakPacket );
+            if ( SendBytes( context, nakPacket.PacketBytes ) )
             {
                 instance.Log( LogLevel.Verbose, String.Format( "___________ NAK Packet Sent _________  \r\n{0}", nakPacket.ToString() ) );
                 return true;
@@ -1363,7 +1351,7 @@ namespace SPCITrans
             {
                 try
                 {
-                    System.Threading.Thread.Sleep( MIN_DELAY_BETWEEN_CONSECUTIVE_PACKETS );
+                    Thread.Sleep( MIN_DELAY_BETWEEN_CONSECUTIVE_PACKETS );
                     SerialPort serialPort = context.SerialPort;
                     if ( serialPort.IsOpen )
                     {
@@ -1527,11 +1515,10 @@ namespace SPCITrans
                     Packet.CreatePacket(HeaderTypes.Single, PacketTypes.NonActionCommand, ParamSendResponseOpCodes.ParameterData,
                         StatusType.SubsequentTransTempChange, context.GetPacketNumber(), dataContent, out reqPacket);
                 }
-                byte[] reqPacketBytes = reqPacket.PacketBytes;
                 // Stale packets left from earlier exchanges are discarded before sending, so the
                 // first dequeued packet belongs to this request.
                 context.ClearResponseQueue();
-                if (SendBytes(context, reqPacketBytes))
+                if (SendBytes(context, reqPacket.PacketBytes))
                 {
                     instance.Log( LogLevel.Verbose, String.Format( "___________ Command Packet Sent_________  \r\n{0}", reqPacket.ToString() ) );
                 }
@@ -1644,8 +1631,7 @@ namespace SPCITrans
                     Packet.CreatePacket(HeaderTypes.Single, PacketTypes.ParamSend, ParamSendResponseOpCodes.ParameterData,
                         subsequentRequestType, context.GetPacketNumber(), dataContent, out reqPacket);
                 }
-                byte[] reqPacketBytes = reqPacket.PacketBytes;
-                if (SendBytes(context, reqPacketBytes))
+                if (SendBytes(context, reqPacket.PacketBytes))
                 {
                     instance.Log( LogLevel.Verbose, String.Format( "___________ Command Packet Sent _________  \r\n{0}", reqPacket.ToString() ) );
                 }
