@@ -13,12 +13,12 @@ namespace SPCITrans
         /// </summary>
         internal const int CRC_LENGTH = 2;
         /// <summary>
-        /// Length of the bytes in the packet excluding data, including CRC
+        /// Length of the packet header, the bytes before the data
         /// </summary>
         internal const int NON_DATA_LENGTH = 8;
 
         /// <summary>
-        /// Length of the packet in bytes including the header and the CRC bytes
+        /// Length of the packet in bytes including the header and the data, excluding the CRC bytes
         /// </summary>
         private ushort length;
         /// <summary>
@@ -154,7 +154,7 @@ namespace SPCITrans
             if (data != null)
                 dataLength = data.Length;
 
-            // The stored length counts the 8-byte header and the 2-byte CRC but not the data. For
+            // The stored length counts the 8-byte header and the data but not the 2-byte CRC. For
             // example, 4 data bytes give a length of 12, and PacketBytes then holds 14 bytes. The
             // ushort cast wraps for data longer than 65527 bytes.
             length = (ushort)(NON_DATA_LENGTH + dataLength);
@@ -278,7 +278,7 @@ namespace SPCITrans
                     // length of 8 or less gives no data and leaves pktData null.
                     int dataLength = pktLength - NON_DATA_LENGTH;
                     byte[] pktData = null;
-                    int offset = startIndex + 8;
+                    int offset = startIndex + NON_DATA_LENGTH;
                     if (dataLength > 0)
                     {
                         pktData = new byte[dataLength];
@@ -612,7 +612,7 @@ namespace SPCITrans
             packetBytes[7] = (byte)(packetNumber >> 8);
 
             if(dataContent != null)
-                dataContent.CopyTo(packetBytes, 8);
+                dataContent.CopyTo(packetBytes, NON_DATA_LENGTH);
 
             byte[] crcBytes = Crc16Ccitt.ComputeCrcBytes(packetBytes, 0, length);
             // The CRC goes straight after the data, at index length.
@@ -689,7 +689,7 @@ namespace SPCITrans
             }
             sb.Append(", CRC = ");
             // The last two bytes of the encoded packet are the CRC.
-            for (int i = buffer.Length - 2; i < buffer.Length; i++)
+            for (int i = buffer.Length - CRC_LENGTH; i < buffer.Length; i++)
             {
                 sb.Append(buffer[i]);
                 sb.Append(" ");

@@ -493,7 +493,7 @@ namespace SPCITrans
             int maxPktSize = context.Capability.maxPacketSize;
             // Ten bytes of each packet are reserved outside the data field, so a 64-byte packet
             // leaves 54 bytes for content.
-            int maxDataFieldLength = maxPktSize - 10;
+            int maxDataFieldLength = maxPktSize - Packet.NON_DATA_LENGTH - Packet.CRC_LENGTH;
 
             int count = paramSendValueList.Count;
 

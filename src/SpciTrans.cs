@@ -1933,9 +1933,9 @@ namespace SPCITrans
         const int MAXIMUM_SEND_ATTEMPTS = 3;
 
         /// <summary>
-        /// MIN_PACKET_SIZE is MIN_PACKET_LENGTH plus CRC_LENGTH: 8 + 2 = 10.
+        /// The smallest frame: a header with no data, then the CRC.
         /// </summary>
-        const int MIN_PACKET_SIZE = 10;
+        const int MIN_PACKET_SIZE = MIN_PACKET_LENGTH + CRC_LENGTH;
         const int MIN_PACKET_LENGTH = 8;
         const int CRC_LENGTH = 2;
         
