@@ -1604,7 +1604,6 @@ namespace SPCITrans
             paramBuffer = null;
 
             Packet reqPacket;
-            int i = 0;         
             StatusType initRequestType;
             StatusType subsequentRequestType;
             if (isPermanent)
@@ -1618,7 +1617,7 @@ namespace SPCITrans
                 subsequentRequestType = StatusType.SubsequentTransTempChange;
             }
 
-            for (; i < MAXIMUM_SEND_ATTEMPTS; i++)
+            for (int i = 0; i < MAXIMUM_SEND_ATTEMPTS; i++)
             {
                 if (i == 0)
                 {
@@ -1693,10 +1692,7 @@ namespace SPCITrans
                 }
                 else
                 {
-                    // i is always below MAXIMUM_SEND_ATTEMPTS inside the loop, so this never
-                    // returns. The loop itself ends after the last attempt and falls to the final
-                    // return false.
-                    if ( i >= ( MAXIMUM_SEND_ATTEMPTS ) )
+                    if ( i == ( MAXIMUM_SEND_ATTEMPTS - 1 ) )
                     {
                         return false;
                     }
