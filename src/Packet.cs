@@ -625,7 +625,7 @@ namespace SPCITrans
         /// Gets a String representation of the Packet
         /// </summary>
         /// <returns>Returns the string version</returns>
-        internal string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder(20);
             byte[] buffer = PacketBytes;
