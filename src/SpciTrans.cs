@@ -1311,7 +1311,7 @@ namespace SPCITrans
         }
 
         /// <summary>
-        /// Every ACK consumes a new packet number from the context.
+        /// Acknowledges the scanner's last packet.
         /// </summary>
         private static bool SendAck( SerialCommContext context )
         {
@@ -1503,7 +1503,6 @@ namespace SPCITrans
                 Packet reqPacket;
                 // Only the first attempt uses StatusType.Default. Retries are marked
                 // SubsequentTransTempChange so the scanner can tell a resend from a new request.
-                // Each attempt takes a fresh packet number.
                 if (i == 0)
                 {
                     Packet.CreatePacket(HeaderTypes.Single, PacketTypes.NonActionCommand, ParamSendResponseOpCodes.ParameterData,
